@@ -9,6 +9,13 @@ namespace AsyncEx
         [STAThread]
         private static void Main(string[] args)
         {
+            switch (args.Length > 0 ? args[0] : "")
+            {
+                case "Async1": Async1(); return;
+                case "Async2": Async2(); return;
+                case "UseEventHandler": new SqlAsyncDemo().UseEventHandler(); return;
+                case "UseWaitHandles": new SqlAsyncDemo().UseWaitHandles(); return;
+            }
             string connstr = GetConnectStringFromConfigFile();
             SqlConnection conn = new SqlConnection(connstr);
             try 
@@ -44,10 +51,6 @@ namespace AsyncEx
         public static void Async1()
         {
             string connstr = GetConnectStringFromConfigFile();
-            // Begin* calls on this SqlClient need Async=true in the connection string. Without it
-            // BeginExecuteNonQuery throws InvalidOperationException instead of starting the
-            // command.
-            connstr += ";Async=true";
             SqlConnection conn = new SqlConnection(connstr);
             SqlCommand cmd = new SqlCommand("UPDATE authors SET state='OR' WHERE state='CA'", conn);
 
@@ -79,7 +82,6 @@ namespace AsyncEx
         public static void Async2()
         {
             string connstr = GetConnectStringFromConfigFile();
-            connstr += ";Async=true";
             SqlConnection conn = new SqlConnection(connstr);
             SqlCommand cmd = new SqlCommand("UPDATE authors set state='OR' where state='CA'", conn);
 
@@ -109,6 +111,7 @@ namespace AsyncEx
         }
 
         SqlCommand gcmd;
+        ManualResetEvent resultDone = new ManualResetEvent(false);
 
         public SqlAsyncDemo()
         {
@@ -119,7 +122,6 @@ namespace AsyncEx
         public void UseEventHandler()
         {
             string connstr = GetConnectStringFromConfigFile();
-            connstr += ";Async=true";
             SqlConnection conn = new SqlConnection(connstr);
             gcmd.Connection = conn;
 
@@ -130,6 +132,8 @@ namespace AsyncEx
                 // GetResult runs on a worker thread when the reader is ready. No state object is
                 // passed, so the callback relies on the gcmd field.
                 gcmd.BeginExecuteReader(new AsyncCallback(GetResult), null);
+                // The finally below closes the connection, so wait until GetResult has finished.
+                resultDone.WaitOne();
             }
             catch (Exception exc)
             {
@@ -147,15 +151,25 @@ namespace AsyncEx
         {
             // This must use the same command that began the call, because the IAsyncResult belongs
             // to that command.
-            SqlDataReader rdr = gcmd.EndExecuteReader(result);
+            try
+            {
+                SqlDataReader rdr = gcmd.EndExecuteReader(result);
+            }
+            catch (Exception exc)
+            {
+                Console.WriteLine(exc.Message);
+                Console.WriteLine(exc.StackTrace);
+            }
+            finally
+            {
+                resultDone.Set();
+            }
         }
 
         public void UseWaitHandles()
         {
             string connstr1 = GetConnectStringFromConfigFile("server1");
-            connstr1 += ";Async=true";
             string connstr2 = GetConnectStringFromConfigFile("server2");
-            connstr2 += ";Async=true";
 
             SqlConnection conn1 = new SqlConnection(connstr1);
             SqlConnection conn2 = new SqlConnection(connstr2);
