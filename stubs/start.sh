@@ -19,7 +19,11 @@ done
 pgrep -x krb5kdc > /dev/null || krb5kdc
 rm -f /etc/krb5kdc/user.keytab
 kadmin.local -q "ktadd -norandkey -k /etc/krb5kdc/user.keytab $user" > /dev/null
-kinit -k -t /etc/krb5kdc/user.keytab "$user"
+for i in $(seq 20); do
+    kinit -k -t /etc/krb5kdc/user.keytab "$user" 2> /dev/null && break
+    sleep 0.5
+done
+klist -s
 for host in server1 server2; do
     grep -qw "$host" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
 done
