@@ -16,7 +16,7 @@ printf '[libdefaults]\n default_realm = %s\n rdns = false\n dns_canonicalize_hos
 for name in "$user" MSSQLSvc/localhost MSSQLSvc/server1 MSSQLSvc/server2; do
     kadmin.local -q "getprinc $name" 2> /dev/null | grep -q '^Principal:' || kadmin.local -q "addprinc -randkey $name" > /dev/null 2>&1
 done
-pgrep -x krb5kdc > /dev/null || krb5kdc
+(exec 3<> /dev/tcp/127.0.0.1/88) 2> /dev/null || krb5kdc
 rm -f /etc/krb5kdc/user.keytab
 kadmin.local -q "ktadd -norandkey -k /etc/krb5kdc/user.keytab $user" > /dev/null
 for i in $(seq 20); do
