@@ -154,6 +154,7 @@ namespace AsyncEx
             try
             {
                 SqlDataReader rdr = gcmd.EndExecuteReader(result);
+                rdr.Close();
             }
             catch (Exception exc)
             {
