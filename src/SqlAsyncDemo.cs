@@ -226,10 +226,8 @@ namespace AsyncEx
 
         public static string GetConnectStringFromConfigFile()
         {
-            string result;
             // A server of "." selects the default instance on the local machine.
-            result = "server=.;integrated security=sspi;database=pubs";
-            return result;
+            return "server=.;integrated security=sspi;database=pubs";
         }
 
         // Takes in a server name, and returns an integrated SSPI connection string.
